@@ -5,6 +5,7 @@ using System.Threading;
 
 namespace Double_Action {
 	internal class Program {
+		private static readonly string Site = Environment.GetEnvironmentVariable("NS_SITE") ?? "https://www.nationstates.net";
 
 		/// <summary>
 		/// Sleeps 750 ms before every request, so all API calls, including verification retries and
@@ -42,11 +43,11 @@ namespace Double_Action {
 			for(int i = 0; i < count; i++) {
 				Console.Write("Please enter the target region's name (eg. Deziat)> ");
 				if(Console.KeyAvailable) { Console.ReadKey(false); }
-				Targets.Add("https://www.nationstates.net/region=" + Console.ReadLine().Replace(" ", "_"));
+				Targets.Add(Site + "/region=" + Console.ReadLine().Replace(" ", "_"));
 				Console.Write("Please enter the trigger nation's name (eg. Exampleland)> ");
 				while(true) {
 					if(Console.KeyAvailable) { Console.ReadKey(false); }
-					Triggers.Add("https://www.nationstates.net/cgi-bin/api.cgi?nation=" + Console.ReadLine().Replace(" ", "_") + "&q=census;scale=65;mode=score");
+					Triggers.Add(Site + "/cgi-bin/api.cgi?nation=" + Console.ReadLine().Replace(" ", "_") + "&q=census;scale=65;mode=score");
 					try {
 						Console.Write("Verifying trigger nation...\n");
 						// On failure the URL just added is removed, so Triggers and Start keep the
@@ -80,11 +81,11 @@ namespace Double_Action {
 								if(Console.KeyAvailable) { Console.ReadKey(false); }
 								// A non-numeric or out-of-range entry throws here, before any name
 								// is read, and falls to the retry prompt below.
-								Targets[Convert.ToInt32(Doing) - 1] = "https://www.nationstates.net/region=" + Console.ReadLine().Replace(" ", "_");
+								Targets[Convert.ToInt32(Doing) - 1] = Site + "/region=" + Console.ReadLine().Replace(" ", "_");
 								Console.Write("Please enter the trigger nation's name (eg. Exampleland)> ");
 								while(true) {
 									if(Console.KeyAvailable) { Console.ReadKey(false); }
-									Triggers[Convert.ToInt32(Doing) - 1] = "https://www.nationstates.net/cgi-bin/api.cgi?nation=" + Console.ReadLine().Replace(" ", "_") + "&q=census;scale=65;mode=score";
+									Triggers[Convert.ToInt32(Doing) - 1] = Site + "/cgi-bin/api.cgi?nation=" + Console.ReadLine().Replace(" ", "_") + "&q=census;scale=65;mode=score";
 									try {
 										Console.Write("Verifying trigger nation...\n");
 										Start[Convert.ToInt32(Doing) - 1] = DownloadString(Triggers[Convert.ToInt32(Doing) - 1], usernation);

@@ -79,8 +79,9 @@ namespace Double_Action {
 							try {
 								Console.Write("Please enter the target region's name (eg. Deziat)> ");
 								if(Console.KeyAvailable) { Console.ReadKey(false); }
-								// A non-numeric or out-of-range entry throws here, before any name
-								// is read, and falls to the retry prompt below.
+								// A non-numeric entry throws here, before any name is read; an
+								// out-of-range one only after a name is read, when the list's setter
+								// checks the index. Both fall to the retry prompt below.
 								Targets[Convert.ToInt32(Doing) - 1] = Site + "/region=" + Console.ReadLine().Replace(" ", "_");
 								Console.Write("Please enter the trigger nation's name (eg. Exampleland)> ");
 								while(true) {

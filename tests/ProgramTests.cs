@@ -70,11 +70,12 @@ namespace Double_Action {
 
 		private string Expect(string Text) => Wait(Screen, Text, ref Seen);
 
-		private void Answer(string Prompt, string Text) {
-			Expect(Prompt);
+		private string Answer(string Prompt, string Text) {
+			var Part = Expect(Prompt);
 			Thread.Sleep(300);
 			App.StandardInput.Write(Text + "\r");
 			App.StandardInput.Flush();
+			return Part;
 		}
 
 		private string Entry(int Number, string Region, string Trigger) =>
@@ -114,10 +115,10 @@ namespace Double_Action {
 			Answer("region's name", "New Town");
 			Answer("nation's name", "Nowhere");
 			Answer("Invalid trigger nation. Try Again (eg. Exampleland)>", "Gammaland");
-			Answer("(Y/N)?>", "Y");
-			var Listing = Expect("Press enter to start the raid");
+			var Listing = Answer("(Y/N)?>", "Y");
 			Assert.Contains(Entry(1, "Lazy_Town", "Alphaland"), Listing);
 			Assert.Contains(Entry(2, "New_Town", "Gammaland"), Listing);
+			Expect("Press enter to start the raid");
 		}
 
 		[Fact]

@@ -12,12 +12,11 @@ class Handler(BaseHTTPRequestHandler):
         url = urlsplit(self.path)
         name = parse_qs(url.query).get("nation", [""])[0].lower()
         with open(sys.argv[2]) as nations:
-            scores = dict(line.split()[:2] for line in nations if line.strip())
-        found = [n for n in scores if n.lower() == name]
-        if url.path != "/cgi-bin/api.cgi" or not found:
+            scores = {line.split()[0].lower(): line.split()[1] for line in nations if line.strip()}
+        if url.path != "/cgi-bin/api.cgi" or name not in scores:
             self.send_error(404)
             return
-        body = '<NATION id="%s">\n<CENSUS>\n<SCALE id="65"><SCORE>%s</SCORE></SCALE>\n</CENSUS>\n</NATION>\n' % (found[0].lower(), scores[found[0]])
+        body = '<NATION id="%s">\n<CENSUS>\n<SCALE id="65"><SCORE>%s</SCORE></SCALE>\n</CENSUS>\n</NATION>\n' % (name, scores[name])
         self.send_response(200)
         self.send_header("Content-Type", "text/xml; charset=utf-8")
         self.end_headers()

@@ -57,9 +57,10 @@ namespace Double_Action {
 		private static string Wait(StringBuilder Output, string Text, ref int From) {
 			for(var Clock = Stopwatch.StartNew(); Clock.Elapsed.TotalSeconds < 20; Thread.Sleep(50)) {
 				lock(Output) {
-					var Found = Output.ToString().IndexOf(Text, From, StringComparison.Ordinal);
+					var All = Output.ToString();
+					var Found = All.IndexOf(Text, From, StringComparison.Ordinal);
 					if(Found >= 0) {
-						var Part = Output.ToString(From, Found + Text.Length - From);
+						var Part = All.Substring(From, Found + Text.Length - From);
 						From = Found + Text.Length;
 						return Part;
 					}

@@ -15,8 +15,7 @@ namespace Double_Action {
 			using(WebClient Downloader = new WebClient()) {
 				Thread.Sleep(750);
 				Downloader.Headers.Add("user-agent", "Double Action test in use by " + Usernation + ", written by ExampleAuthor (contactable at author@mail.example)");
-				var Gottendata = Downloader.DownloadString(address);
-				return Gottendata;
+				return Downloader.DownloadString(address);
 			}
 		}
 
